@@ -1,0 +1,83 @@
+using Emgu.CV;
+using Emgu.CV.Structure;
+using Emgu.CV.Util;
+using System;
+using System.Runtime.Serialization.Formatters;
+using System.Threading.Tasks;
+using System.Windows;
+
+namespace dcmview.Classes
+{
+    class Utils
+    {
+        public static unsafe Image<Gray,ushort> DicomImage2UShortEmguImage(Dicom.Imaging.DicomImage dicomImage)
+        {
+            var pixelData = new Dicom.Imaging.Render.GrayscalePixelDataU16(dicomImage.Width, dicomImage.Height, dicomImage.PixelData.BitDepth, dicomImage.PixelData.GetFrame(0));
+            ushort[] data = new ushort[pixelData.Data.Length];
+            Image<Gray, ushort> Destrecord = new Image<Gray, ushort>(pixelData.Width, pixelData.Height);
+            ushort* Dest = (ushort*)Destrecord.Mat.DataPointer;
+            unsafe
+            {
+                for (var y = 0; y < data.Length; y++)
+                {
+                    Dest[y] = pixelData.Data[y];
+                }
+            }
+            return Destrecord;
+        }
+
+        public static async Task SaveDicomFile(ushort[] img, string path, int width, int height)
+        {
+            await Task.Run(() =>
+            {
+                byte[] pixelData = new byte[img.Length * 2];
+                //将图像转为字节数组
+                for (int i = 0; i < img.Length; i++)
+                {
+                    pixelData[i * 2] = (byte)(img[i] & 0xff);
+                    pixelData[i * 2 + 1] = (byte)(img[i] >> 8);
+                }
+
+                var buffer = new Dicom.IO.Buffer.MemoryByteBuffer(pixelData);
+                //生成关键信息（必须添加，不能丢失）
+                var dataset = new Dicom.DicomDataset();
+                dataset.Add(Dicom.DicomTag.PhotometricInterpretation, Dicom.Imaging.PhotometricInterpretation.Monochrome2.Value);
+                dataset.Add(Dicom.DicomTag.Rows, (UInt16)height);
+                dataset.Add(Dicom.DicomTag.Columns, (UInt16)width);
+
+                dataset.Add(Dicom.DicomTag.BitsAllocated, (UInt16)16);
+                dataset.Add(Dicom.DicomTag.SOPClassUID, "RXray");
+                string D = DateTime.Now.ToString("yyyyMMdd");
+                string T = DateTime.Now.ToString("HHmmss");
+                dataset.Add(Dicom.DicomTag.SOPInstanceUID, "RXray" + D +T);
+                dataset.Add(Dicom.DicomTag.Modality, "DR");
+                dataset.Add(Dicom.DicomTag.WindowCenter, "32768");
+                dataset.Add(Dicom.DicomTag.WindowWidth, "65536");
+                dataset.Add(Dicom.DicomTag.AcquisitionDate, DateTime.Today);
+                dataset.Add(Dicom.DicomTag.AcquisitionDateTime, D+T);
+                dataset.Add(Dicom.DicomTag.AcquisitionTime, T);
+
+                var pixeldata = Dicom.Imaging.DicomPixelData.Create(dataset, true);
+                //生成图像具体参数信息
+                pixeldata.BitsStored = 16;
+                pixeldata.SamplesPerPixel = 1;
+                pixeldata.HighBit = 15;
+                pixeldata.PixelRepresentation = Dicom.Imaging.PixelRepresentation.Unsigned;
+                pixeldata.PlanarConfiguration = Dicom.Imaging.PlanarConfiguration.Interleaved;
+                pixeldata.AddFrame(buffer);
+
+                var file = new Dicom.DicomFile(dataset);
+                try
+                {
+                    file.Save(path);
+                }
+                catch (Exception)
+                {
+                    MessageBox.Show("请重新选择文件");
+                }
+
+
+            });
+        }
+    }
+}
