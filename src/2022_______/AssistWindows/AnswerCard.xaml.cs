@@ -8,6 +8,8 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using dcmview.Classes;
+using NPOI.SS.UserModel;
+using NPOI.XSSF.UserModel;
 
 namespace dcmview.AssistWindows
 {
@@ -120,6 +122,37 @@ namespace dcmview.AssistWindows
             this.modelanswer.Clear();
             this.clearall();
             MessageBox.Show("已生成答题卡！");          
+        }
+
+        //生成答题卡：考号、姓名、身份证、试卷，然后每条答案一行（与表格各列相同）
+        private void SaveAnswerExcel()
+        {
+            if (filepath == null)
+            {
+                Microsoft.Win32.SaveFileDialog dlg = new Microsoft.Win32.SaveFileDialog { Filter = "Excel (*.xlsx)|*.xlsx", FileName = txtKHH.Text + txtXM.Text };
+                if (dlg.ShowDialog() != true)
+                    return;
+                filepath = dlg.FileName;
+            }
+            IWorkbook workbook = new XSSFWorkbook();
+            ISheet sheet = workbook.CreateSheet("答题卡");
+            WriteRow(sheet.CreateRow(0), "考号", txtKHH.Text, "姓名", txtXM.Text, "身份证", txtSFZ.Text, "试卷", txtPAPER.Text);
+            WriteRow(sheet.CreateRow(1), "序号", "编号", "材质", "焊缝形式", "焊接方法", "施焊位置", "评级", "备注");
+            for (int i = 0; i < modelanswer.Count; i++)
+            {
+                ModelAnswer m = modelanswer[i];
+                WriteRow(sheet.CreateRow(i + 2), m.ID.ToString(), m.BH, m.CZ, m.HF, m.HJ, m.SH, m.PJ, m.BZ);
+            }
+            using (System.IO.FileStream fs = new System.IO.FileStream(filepath, System.IO.FileMode.Create, System.IO.FileAccess.Write))
+            {
+                workbook.Write(fs);
+            }
+        }
+
+        private static void WriteRow(IRow row, params string[] values)
+        {
+            for (int i = 0; i < values.Length; i++)
+                row.CreateCell(i).SetCellValue(values[i]);
         }
 
         private void clearall()

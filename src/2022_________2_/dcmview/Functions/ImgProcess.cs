@@ -4,7 +4,6 @@ using System.Drawing.Imaging;
 using System.Linq;
 using System.Windows.Interop;
 using Emgu.CV;
-using Emgu.CV.OCR;
 using Emgu.CV.CvEnum;
 using Emgu.CV.Structure;
 
