@@ -343,8 +343,16 @@ namespace ImageView
             imgView.ReleaseMouseCapture();
             p2 = ImagePoint(e);
             ShowView();
-            if (isPintu || NeedDicom())
+            if (!isPintu && !NeedDicom())
+                return;
+            try
+            {
                 Measure(p1.X, p1.Y, p2.X, p2.Y);
+            }
+            catch (IndexOutOfRangeException)
+            {
+                MessageBox.Show("测量区域超出图像，请在图像内部重新选择");
+            }
         }
 
         private void Measure(int x1, int y1, int x2, int y2)
