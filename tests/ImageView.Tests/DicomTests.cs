@@ -103,6 +103,17 @@ namespace ImageView.Tests
         }
 
         [Fact]
+        public void FileWithoutWindowShowsItsRescaledRangeInvertedForMonochrome1()
+        {
+            // explicit VR little endian, signed values -500 + 100x + 37y, rescale 2x - 1000, MONOCHROME1
+            DicomObj obj = new DicomObj(Path.Combine("data", "dcmtk_signed_monochrome1.dcm"));
+            Assert.Equal(-1252, obj.WindowCenter);
+            Assert.Equal(1496, obj.WindowWidth);
+            Assert.Equal(255, Grey(obj, 0, 0));
+            Assert.Equal(0, Grey(obj, 6, 4));
+        }
+
+        [Fact]
         public void FilesThatCannotBeShownFailWithTheReason()
         {
             string text = Path.GetTempFileName();

@@ -85,6 +85,27 @@ namespace ImageView.Tests
         }
 
         [Fact]
+        public void ResetClearsBrightnessContrastSharpnessAndEqualization()
+        {
+            Image<Gray, ushort> img = Gradient();
+            Image<Bgr, byte> view = img.ConvertScale<byte>(255.0 / 65535, 0).Convert<Bgr, byte>();
+            foreach (bool totally in new[] { false, true })
+            {
+                ImgProcess process = new ImgProcess();
+                process.AdjustBrightRatio(30 * 255);
+                process.AdjustContrastRatio(-8);
+                process.AdjustSharpnessRatio(3);
+                process.SwitchOnHistEqualize(true);
+                if (totally)
+                    process.ResetImgProcessArgsTotally();
+                else
+                    process.ResetImgProcessArgsPartly();
+                Assert.Equal(img.Data, process.ProcessImgGrayUshort16(img.Copy()).Data);
+                Assert.Equal(view.Data, process.ProcessImgGrayUshort8(view, false, false).Data);
+            }
+        }
+
+        [Fact]
         public void TifOpensAndTakesBrightnessAndContrast()
         {
             Bitmap bitmap = new Bitmap(30, 10, PixelFormat.Format24bppRgb);
