@@ -127,12 +127,17 @@ namespace ImageView
             if (dlg.ShowDialog() != true)
                 return;
             List<Image<Gray, ushort>> pieces = new List<Image<Gray, ushort>>();
+            DicomDataset first = null;
             try
             {
                 foreach (string name in dlg.FileNames)
-                    pieces.Add(Utils.DicomImage2UShortEmguImage(new DicomImage(DicomFile.Open(name).Dataset, 0)));
+                {
+                    DicomDataset dataset = DicomFile.Open(name).Dataset;
+                    first = first ?? dataset;
+                    pieces.Add(Utils.DicomImage2UShortEmguImage(new DicomImage(dataset, 0)));
+                }
                 dcmObj = new DicomObj(dlg.FileNames[0]);
-                pixelsize = ReadPixelSize(DicomFile.Open(dlg.FileNames[0]).Dataset);
+                pixelsize = ReadPixelSize(first);
             }
             catch (Exception ex)
             {
