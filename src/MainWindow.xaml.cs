@@ -293,7 +293,7 @@ namespace ImageView
                     case 6: img8 = imgProcess.ImageEnhance6(ref img); break;
                     default:
                         double scale = 255 / dcmObj.WindowWidth;
-                        img8 = img.ConvertScale<byte>(scale, (dcmObj.WindowWidth / 2 - dcmObj.WindowCenter) * scale);
+                        img8 = img.Max(dcmObj.WindowCenter - dcmObj.WindowWidth / 2).ConvertScale<byte>(scale, (dcmObj.WindowWidth / 2 - dcmObj.WindowCenter) * scale);
                         break;
                 }
                 view = imgProcess.ProcessImgGrayUshort8(img8.Convert<Bgr, byte>(), chkInverse.IsChecked == true, chkFudiao.IsChecked == true);

@@ -90,7 +90,7 @@ namespace Dicom.Imaging
                     y = 255;
                 else
                     y = ((x - (c - 0.5)) / (w - 1) + 0.5) * 255;
-                int g = (int)(y + 1e-7);   // truncated as fo-dicom does; 1e-7 absorbs rounding error
+                int g = (int)Math.Round(y);   // rounded as fo-dicom does
                 lut[raw] = (byte)(invert ? 255 - g : g);
             }
 

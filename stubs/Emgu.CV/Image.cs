@@ -18,7 +18,6 @@ namespace Emgu.CV
     public interface IImage : IInputOutputArray
     {
         Bitmap Bitmap { get; }
-        Size Size { get; }
     }
 
     /// <summary>What CvInvoke needs from an array: its OpenCvSharp header, and taking a result
@@ -42,8 +41,8 @@ namespace Emgu.CV
         void ICvArr.Adopt(Cv.Mat reallocated) { } // M itself already holds the new memory
     }
 
-    /// <summary>An image whose pixels are a managed array Data[row, paddedCol, channel] (row stride a
-    /// multiple of 4 bytes, as Emgu), pinned by and shared with an OpenCvSharp Mat header (which
+    /// <summary>An image whose pixels are a managed array Data[row, col, channel] (as Emgu, a byte image's
+    /// rows padded to a multiple of 4 columns unless it is one column wide or has 4 channels), pinned by and shared with an OpenCvSharp Mat header (which
     /// frees the pin when it is collected) and, for byte Gray/Bgr images, with the Bitmap.</summary>
     public class Image<TColor, TDepth> : IImage, ICvArr
         where TColor : struct, IColor
@@ -104,8 +103,7 @@ namespace Emgu.CV
 
         private void Allocate(int rows, int cols)
         {
-            int padded = cols;
-            while (padded * Ch * ElemSize % 4 != 0) padded++;
+            int padded = Depth == Cv.MatType.CV_8U && Ch % 4 != 0 && cols != 1 ? (cols + 3) / 4 * 4 : cols;
             data = new TDepth[rows, padded, Ch];
             hdr = Cv.Mat.FromPixelData(rows, cols, Type, data, (long)padded * Ch * ElemSize); // pins data
             mat = null;
@@ -168,10 +166,13 @@ namespace Emgu.CV
                 }
                 if (Ch != 1 && Ch != 3) throw new NotSupportedException("Bitmap of a " + Ch + "-channel image");
                 Cv.Mat src = m;
-                if (m.Step() % 4 != 0) // outside memory without Emgu's alignment: show a copy
+                object owner = this;
+                if (src.Step() % 4 != 0) // rows not 4-byte aligned (one column wide, or outside memory): show a copy
                 {
-                    var copy = Copy();
-                    return copy.Bitmap;
+                    int stride = (Width * Ch + 3) / 4 * 4;
+                    src = Cv.Mat.FromPixelData(Height, Width, Type, new byte[Height * stride], stride);
+                    m.CopyTo(src);
+                    owner = src;
                 }
                 if (OnMono && Ch == 3)
                 {
@@ -189,7 +190,7 @@ namespace Emgu.CV
                     for (int i = 0; i < palette.Entries.Length; i++) palette.Entries[i] = Color.FromArgb(i, i, i);
                     bmp.Palette = palette;
                 }
-                BitmapOwners.Add(bmp, this);
+                BitmapOwners.Add(bmp, owner);
                 return bmp;
             }
         }
@@ -263,11 +264,14 @@ namespace Emgu.CV
             return res;
         }
 
-        /// <summary>saturate(x * scale + shift)</summary>
+        /// <summary>saturate(x * scale + shift); to byte, as Emgu, saturate(|x * scale + shift|)</summary>
         public Image<TColor, TOtherDepth> ConvertScale<TOtherDepth>(double scale, double shift) where TOtherDepth : new()
         {
             var res = new Image<TColor, TOtherDepth>(Width, Height);
-            m.ConvertTo(res.m, Image<TColor, TOtherDepth>.Type, scale, shift);
+            if (typeof(TOtherDepth) == typeof(byte))
+                Cv.Cv2.ConvertScaleAbs(m, res.m, scale, shift);
+            else
+                m.ConvertTo(res.m, Image<TColor, TOtherDepth>.Type, scale, shift);
             return res;
         }
 

@@ -33,7 +33,6 @@ namespace Emgu.CV.Structure
 
     public struct Bgr : IColor
     {
-        public Bgr(double blue, double green, double red) { MCvScalar = new MCvScalar(blue, green, red, 0); }
         public MCvScalar MCvScalar { get; set; }
         public int Dimension => 3;
     }

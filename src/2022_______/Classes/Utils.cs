@@ -20,7 +20,7 @@ namespace dcmview.Classes
             {
                 for (var y = 0; y < data.Length; y++)
                 {
-                    Destrecord.Data[y / pixelData.Width, y % pixelData.Width, 0] = pixelData.Data[y];//按行写入，行尾可能有对齐填充
+                    Dest[y] = pixelData.Data[y];
                 }
             }
             return Destrecord;
