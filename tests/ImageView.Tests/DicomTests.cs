@@ -59,7 +59,7 @@ namespace ImageView.Tests
         [Fact]
         public void SavedImageOpensWithItsSizeWindowAndPixels()
         {
-            // an odd width: the 16-bit image's rows are padded, the file's are not
+            // an odd width, so rows read with the wrong length would show
             ushort[] img = new ushort[5 * 3];
             for (int i = 0; i < img.Length; i++)
                 img[i] = (ushort)(i * 4000 + 7);
