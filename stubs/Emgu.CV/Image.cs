@@ -42,8 +42,9 @@ namespace Emgu.CV
     }
 
     /// <summary>An image whose pixels are a managed array Data[row, col, channel] (as Emgu, a byte image's
-    /// rows padded to a multiple of 4 columns unless it is one column wide or has 4 channels), pinned by and shared with an OpenCvSharp Mat header (which
-    /// frees the pin when it is collected) and, for byte Gray/Bgr images, with the Bitmap.</summary>
+    /// rows padded to a multiple of 4 columns unless it is one column wide or has 4 channels), pinned by
+    /// and shared with an OpenCvSharp Mat header (which frees the pin when it is collected) and, for byte
+    /// Gray/Bgr images, with the Bitmap.</summary>
     public class Image<TColor, TDepth> : IImage, ICvArr
         where TColor : struct, IColor
         where TDepth : new()
