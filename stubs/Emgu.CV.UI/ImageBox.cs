@@ -8,11 +8,11 @@ namespace Emgu.CV.UI
     {
         private IImage image;
 
-        /// <summary>The image shown (its Bitmap becomes the PictureBox's image).</summary>
+        /// <summary>The image shown (its Bitmap becomes the PictureBox's image, painted at the next repaint).</summary>
         public new IImage Image
         {
             get => image;
-            set { image = value; base.Image = value?.Bitmap; Refresh(); }
+            set { image = value; base.Image = value?.Bitmap; }
         }
     }
 }

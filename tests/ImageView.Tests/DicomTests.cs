@@ -26,8 +26,8 @@ namespace ImageView.Tests
             dataset.Add(DicomTag.Rows, (UInt16)height);
             dataset.Add(DicomTag.Columns, (UInt16)width);
             dataset.Add(DicomTag.BitsAllocated, (UInt16)16);
-            dataset.Add(DicomTag.SOPClassUID, "RXray");
-            dataset.Add(DicomTag.SOPInstanceUID, "RXray20261210120000");
+            dataset.Add(DicomTag.SOPClassUID, "1.2.840.10008.5.1.4.1.1.1.1");
+            dataset.Add(DicomTag.SOPInstanceUID, DicomUID.Generate().UID);
             dataset.Add(DicomTag.Modality, "DR");
             dataset.Add(DicomTag.WindowCenter, "32768");
             dataset.Add(DicomTag.WindowWidth, "65536");

@@ -151,6 +151,25 @@ namespace ImageView.Tests
         }
 
         [Fact]
+        public void Enhancement6NormalizesSoAnOffsetDoesNotChangeTheResult()
+        {
+            // values 0..13107 (a fifth of 65535): flat, then textures of +-1 and +-3; the same raised by 20000
+            Image<Gray, byte>[] results = new Image<Gray, byte>[2];
+            for (int k = 0; k < 2; k++)
+            {
+                int offset = 20000 * k;
+                Image<Gray, ushort> img = new Image<Gray, ushort>(60, 40, new Gray(6000 + offset));
+                for (int y = 0; y < 40; y++)
+                    for (int x = 20; x < 60; x++)
+                        img.Data[y, x, 0] = (ushort)(6000 + offset + ((x + y) % 2 == 0 ? 1 : -1) * (x < 40 ? 1 : 3));
+                img.Data[0, 0, 0] = (ushort)offset;
+                img.Data[39, 59, 0] = (ushort)(13107 + offset);
+                results[k] = new ImgProcess().ImageEnhance6(ref img);
+            }
+            Assert.Equal(results[0].Data, results[1].Data);
+        }
+
+        [Fact]
         public void DrawingChangesThePixelsOfTheImage()
         {
             Image<Bgr, byte> img = new Image<Bgr, byte>(101, 80);

@@ -106,6 +106,7 @@ namespace dcmview.AssistWindows
             m.SH5 = cb12.IsChecked;
             m.PJ = cbPJ.Text;
             modelanswer.Add(m);
+            close = false;
             m.HF = (m.HF1 == true ? "双面焊 " : " ") + (m.HF2 == true ? "单面焊 " : " ") + (m.HF3 == true ? "加垫板单面焊" : " ");
             m.HJ = (m.HJ1 == true ? "手工焊 " : " ") + (m.HJ2 == true ? "埋弧焊 " : " ") + (m.HJ3 == true ? "氩弧焊 " : " ") + (m.HJ4 == true ? "电渣焊" : " ");
             m.SH = (m.SH1 == true ? "平焊 " : " ") + (m.SH2 == true ? "立焊 " : " ") + (m.SH3 == true ? "横焊 " : " ") + (m.SH4 == true ? "仰焊 " : " ") + (m.SH5 == true ? "全位置" : " ");
@@ -117,22 +118,24 @@ namespace dcmview.AssistWindows
 
         private void btnCreatAC_Click(object sender, RoutedEventArgs e)
         {
+            if (!this.SaveAnswerExcel())
+                return;
             close = true;
-            this.SaveAnswerExcel();
             this.modelanswer.Clear();
             this.clearall();
             MessageBox.Show("已生成答题卡！");          
         }
 
-        //生成答题卡：考号、姓名、身份证、试卷，然后每条答案一行（与表格各列相同）
-        private void SaveAnswerExcel()
+        //生成答题卡：考号、姓名、身份证、试卷，然后每条答案一行（与表格各列相同）；取消或写入失败时返回false
+        private bool SaveAnswerExcel()
         {
-            if (filepath == null)
+            string path = filepath;
+            if (path == null)
             {
                 Microsoft.Win32.SaveFileDialog dlg = new Microsoft.Win32.SaveFileDialog { Filter = "Excel (*.xlsx)|*.xlsx", FileName = txtKHH.Text + txtXM.Text };
                 if (dlg.ShowDialog() != true)
-                    return;
-                filepath = dlg.FileName;
+                    return false;
+                path = dlg.FileName;
             }
             IWorkbook workbook = new XSSFWorkbook();
             ISheet sheet = workbook.CreateSheet("答题卡");
@@ -143,10 +146,19 @@ namespace dcmview.AssistWindows
                 ModelAnswer m = modelanswer[i];
                 WriteRow(sheet.CreateRow(i + 2), m.ID.ToString(), m.BH, m.CZ, m.HF, m.HJ, m.SH, m.PJ, m.BZ);
             }
-            using (System.IO.FileStream fs = new System.IO.FileStream(filepath, System.IO.FileMode.Create, System.IO.FileAccess.Write))
+            try
             {
-                workbook.Write(fs);
+                using (System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Create, System.IO.FileAccess.Write))
+                {
+                    workbook.Write(fs);
+                }
             }
+            catch (Exception ex)
+            {
+                MessageBox.Show("无法保存答题卡：" + ex.Message);
+                return false;
+            }
+            return true;
         }
 
         private static void WriteRow(IRow row, params string[] values)

@@ -21,6 +21,7 @@ namespace dcmview.AssistWindows
         {
             int[] hist = gethist(bm, bm.Width, bm.Height);
             histshowbox.Image = new Image<Gray, ushort>(bm);
+            histshowbox.Refresh();//先画完图像，免得随后的重绘擦去直方图
             System.Drawing.Graphics graph;
             System.Drawing.Pen mypen = new System.Drawing.Pen(System.Drawing.Color.Blue);
             graph = histshowbox.CreateGraphics();

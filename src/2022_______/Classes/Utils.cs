@@ -46,10 +46,10 @@ namespace dcmview.Classes
                 dataset.Add(Dicom.DicomTag.Columns, (UInt16)width);
 
                 dataset.Add(Dicom.DicomTag.BitsAllocated, (UInt16)16);
-                dataset.Add(Dicom.DicomTag.SOPClassUID, "RXray");
+                dataset.Add(Dicom.DicomTag.SOPClassUID, "1.2.840.10008.5.1.4.1.1.1.1");//数字X射线图像（用于显示）
                 string D = DateTime.Now.ToString("yyyyMMdd");
                 string T = DateTime.Now.ToString("HHmmss");
-                dataset.Add(Dicom.DicomTag.SOPInstanceUID, "RXray" + D +T);
+                dataset.Add(Dicom.DicomTag.SOPInstanceUID, Dicom.DicomUID.Generate().UID);
                 dataset.Add(Dicom.DicomTag.Modality, "DR");
                 dataset.Add(Dicom.DicomTag.WindowCenter, "32768");
                 dataset.Add(Dicom.DicomTag.WindowWidth, "65536");

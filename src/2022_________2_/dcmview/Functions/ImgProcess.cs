@@ -401,7 +401,7 @@ namespace dcmview.Classes
             double max2 = 0;
             Point point3 = new Point();
             Point point4 = new Point();
-            CvInvoke.MinMaxLoc(img_temp_f, ref min2, ref max2, ref point3, ref point4);
+            CvInvoke.MinMaxLoc(img_vecnorm, ref min2, ref max2, ref point3, ref point4);
 
             Image<Gray, float> img_diff_f = new Image<Gray, float>(img.Width, img.Height, new Gray(max2 - min2));
             CvInvoke.Divide(img_vecnorm.Sub(new Gray(min2)), img_diff_f, img_vecnorm, 65535.0);

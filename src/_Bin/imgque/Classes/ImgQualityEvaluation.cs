@@ -66,7 +66,8 @@ namespace dcmview.Classes
                 }
 
             }
-            k /= a;
+            if (a > 0)//没有明显的边缘时按水平（k=0）取样
+                k /= a;
             return k;
         }
         public double[] GetImgCutpj(bool XforTrue, int n, int hi1, int x1, int y1, int x2, int y2)
@@ -613,22 +614,26 @@ namespace dcmview.Classes
             GrayscalePixelDataU16 pix = new GrayscalePixelDataU16(width, height, dcmImage.PixelData.BitDepth, dcmImage.PixelData.GetFrame(0));
             GCHandle pixguc = GCHandle.Alloc(pix.Data, GCHandleType.Pinned);
             var rImg = new Image<Gray, UInt16>(pix.Width, pix.Height, pix.Width * 2, pixguc.AddrOfPinnedObject());
+            findhangfeng(rImg,out contours,out listid,out listrect,width, height);
+            if (listrect.Count == 0)
+            {
+                contours.Clear();
+                rImg = rImg.Rotate(90, new Gray(0), false);
+                width = rImg.Width;
+                height = rImg.Height;
+                shuiping = true;
+                findhangfeng(rImg, out contours, out listid, out listrect, width, height);
+            }
+            //工作副本与掩膜取自（必要时已旋转的）rImg
             var kImg = rImg.Copy();
             Image<Gray, byte> rMask = new Image<Gray, byte>(width, height, new Gray(0));
             Image<Gray, byte> rMask1 = new Image<Gray, byte>(width, height);
             Image<Gray, byte> rMask2 = new Image<Gray, byte>(width, height);
             Image<Gray, UInt16> rB = new Image<Gray, UInt16>(width, height);
             Image<Gray, UInt16> rT = new Image<Gray, UInt16>(width, height);
-            findhangfeng(rImg,out contours,out listid,out listrect,width, height);
             if (listrect.Count == 0)
             {
-                contours.Clear();
-                rImg = rImg.Rotate(90, new Gray(0), false);
-                shuiping = true;
-                findhangfeng(rImg, out contours, out listid, out listrect, width, height);
-            }
-            if (listrect.Count == 0)
-            {
+                pixguc.Free();
                 MessageBox.Show("找不到焊缝");
                 return;
             }
@@ -802,7 +807,7 @@ namespace dcmview.Classes
                         Rectangle facerect1 = new Rectangle(rectj.X - 10, rectj.Y - 10, rectj.Width + 20, rectj.Height + 20);
                         if (facerect1.X < 0 || facerect1.Y < 0 || facerect1.X > rImg.Width || facerect1.Y > rImg.Height )
                         {
-                            return;
+                            continue;
                         }
                         Image<Gray, UInt16> rimg2 = new Image<Gray, UInt16>(facerect1.Width, facerect1.Height);
                         rimg2 = rImg.Copy(facerect1);
@@ -828,7 +833,7 @@ namespace dcmview.Classes
                                 {
                                     int pos1x = contours[i2][i].X - facerect1.X + direct * j;
                                     int pos1y = contours[i2][i].Y - facerect1.Y + (int)(slope * direct * j + 0.5);
-                                    if (pos1x >= 0 && pos1x < rImg.Width && pos1y >= 0 && pos1y < rImg.Height)
+                                    if (pos1x >= 0 && pos1x < im4out.Width && pos1y >= 0 && pos1y < im4out.Height)
                                     {
                                         if (im4out[pos1y, pos1x].Intensity > 128)
                                         {
@@ -847,7 +852,7 @@ namespace dcmview.Classes
                                     int pos1x = contours[i2][i].Y - facerect1.Y + direct * j;
                                     int pos1y = contours[i2][i].X - facerect1.X + (int)(slope * direct * j + 0.5);
 
-                                    if (pos1x >= 0 && pos1x < rImg.Height && pos1y >= 0 && pos1y < rImg.Width)
+                                    if (pos1x >= 0 && pos1x < im4out.Height && pos1y >= 0 && pos1y < im4out.Width)
                                     {
                                         if (im4out[pos1x, pos1y].Intensity > 128)
                                         {
@@ -907,7 +912,7 @@ namespace dcmview.Classes
                                 if (shuiping) 
                                 {
                                     int swap=B;
-                                    B = rImg.Cols - A;
+                                    B = rImg.Cols - 1 - A;
                                     A = swap;
                                 }
                                 circenter.Add(new System.Drawing.Point(A, B));
@@ -917,7 +922,7 @@ namespace dcmview.Classes
                     }
                 }
             }
-
+            pixguc.Free();
         }
         private void findhangfeng(Image<Gray, UInt16> rImg, out VectorOfVectorOfPoint contuours, out List<int> listid, out List<Rectangle> listrect,int Width, int Height)
         {
