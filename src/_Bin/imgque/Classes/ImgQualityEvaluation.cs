@@ -624,6 +624,12 @@ namespace dcmview.Classes
                 shuiping = true;
                 findhangfeng(rImg, out contours, out listid, out listrect, width, height);
             }
+            if (listrect.Count == 0)
+            {
+                pixguc.Free();
+                MessageBox.Show("找不到焊缝");
+                return;
+            }
             //工作副本与掩膜取自（必要时已旋转的）rImg
             var kImg = rImg.Copy();
             Image<Gray, byte> rMask = new Image<Gray, byte>(width, height, new Gray(0));
@@ -631,12 +637,6 @@ namespace dcmview.Classes
             Image<Gray, byte> rMask2 = new Image<Gray, byte>(width, height);
             Image<Gray, UInt16> rB = new Image<Gray, UInt16>(width, height);
             Image<Gray, UInt16> rT = new Image<Gray, UInt16>(width, height);
-            if (listrect.Count == 0)
-            {
-                pixguc.Free();
-                MessageBox.Show("找不到焊缝");
-                return;
-            }
             Rectangle facerect;
             if (listrect.Count == 1)
             {
