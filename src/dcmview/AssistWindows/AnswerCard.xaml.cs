@@ -32,9 +32,9 @@ namespace dcmview.AssistWindows
         {
             InitializeComponent();
             _filepath = null;
-            this.Closing += new System.ComponentModel.CancelEventHandler(mainwindow_close);
+            this.Closing += new System.ComponentModel.CancelEventHandler(answercard_close);
         }
-        private void mainwindow_close(object sender, System.ComponentModel.CancelEventArgs e)
+        private void answercard_close(object sender, System.ComponentModel.CancelEventArgs e)
         {
             if (close == true)
             {

@@ -14,7 +14,7 @@ namespace dcmview.AssistWindows
             SizeText.Text = ImageView.MainWindow.cutSize.ToString();
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void okButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -29,7 +29,7 @@ namespace dcmview.AssistWindows
             }
         }
 
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void cancelButton_Click(object sender, RoutedEventArgs e)
         {
             this.Close();
         }

@@ -24,7 +24,7 @@ namespace dcmview.AssistWindows
             InitializeComponent();
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void loginButton_Click(object sender, RoutedEventArgs e)
         {
             this.XM = this.txtXM.Text;
             this.KHH = this.txtKHH.Text;
