@@ -21,11 +21,11 @@ namespace dcmview.AssistWindows
         public void Inithistogram(IPixelData iPixelData)
         {
             int[] p = new int[65536];
-            for (int r = 4; r <= iPixelData.Width - 5; r++)
+            for (int x = 4; x <= iPixelData.Width - 5; x++)
             {
-                for (int c = 4; c <= iPixelData.Height - 5; c++)
+                for (int y = 4; y <= iPixelData.Height - 5; y++)
                 {
-                    int temp = (int)iPixelData.GetPixel(r, c);
+                    int temp = (int)iPixelData.GetPixel(x, y);
                     p[temp]+=1;
                 }
             }

@@ -7,14 +7,14 @@ namespace dcmview.Classes
     public class DicomObj
     {
         private DicomFile dcmfile;
-        private DicomDataset dcmdateset;
+        private DicomDataset dcmdataset;
         private DicomImage dcmimg;
 
         public DicomObj(string fileName)
         {
             dcmfile = DicomFile.Open(fileName);
-            dcmdateset = dcmfile.Dataset;
-            dcmimg = new DicomImage(dcmdateset, 0);
+            dcmdataset = dcmfile.Dataset;
+            dcmimg = new DicomImage(dcmdataset, 0);
         }
 
         ~DicomObj()

@@ -61,7 +61,7 @@ namespace dcmview.Classes
             System.Drawing.Imaging.BitmapData resultData = resultBitmap.LockBits(new Rectangle(0, 0, wi, hi), System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);//锁定bitmap中所有像素信息
 
 
-            int PixelWidthBytes = resultData.Stride - resultData.Width;//每行末尾的填充字节数
+            int paddingBytes = resultData.Stride - resultData.Width;//每行末尾的填充字节数
 
             IntPtr imgPtr = resultData.Scan0;//目标图像数据地址
             int imgBytes = resultData.Stride * resultData.Height;//目标图像数据大小
@@ -78,7 +78,7 @@ namespace dcmview.Classes
                     byte val = (byte)((imgs[k++] - mini) / (maxi - mini) * 255);
                     grayValues[e++] = val;
                 }
-                e += PixelWidthBytes;//当宽度不是整数倍的时候多一个偏移量，*****注意
+                e += paddingBytes;//当宽度不是整数倍的时候多一个偏移量，*****注意
             }
 
             //把数组拷贝到图片地址

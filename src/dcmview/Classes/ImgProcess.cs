@@ -207,11 +207,11 @@ namespace dcmview.Classes
 
             double maxrate2 = Math.Pow(1.1, graydiff_threshold2);
 
-            Image<Gray, byte> img_numpyuint8 = img_floatgray3.Convert<Gray, byte>().Convert<Gray, float>().Sub(new Gray(128)).Mul(maxrate2).Add(new Gray(128)).Max(0).Min(255).Convert<Gray, byte>();
+            Image<Gray, byte> img_contrast = img_floatgray3.Convert<Gray, byte>().Convert<Gray, float>().Sub(new Gray(128)).Mul(maxrate2).Add(new Gray(128)).Max(0).Min(255).Convert<Gray, byte>();
 
             Mat kernel1 = CvInvoke.GetStructuringElement(Emgu.CV.CvEnum.ElementShape.Rectangle, new Size(5, 5), new Point(2, 2));
 
-            Image<Gray, float> imgHatArea = (img_numpyuint8 + img_numpyuint8.MorphologyEx(MorphOp.Tophat, kernel1, new Point(1, 1), 1, BorderType.Reflect101, new MCvScalar(255, 0, 0, 255))).Convert<Gray, float>();
+            Image<Gray, float> imgHatArea = (img_contrast + img_contrast.MorphologyEx(MorphOp.Tophat, kernel1, new Point(1, 1), 1, BorderType.Reflect101, new MCvScalar(255, 0, 0, 255))).Convert<Gray, float>();
 
             Image<Gray, float> imgEdge = imgHatArea.Laplace(3);
             img_floatgray3 = imgHatArea.AddWeighted(imgEdge, 1, -0.4, 0);
@@ -247,14 +247,14 @@ namespace dcmview.Classes
         {
             Image<Gray, byte> img_int = new Image<Gray, byte>(img.Size);
             Image<Gray, float> img_smoothWater;
-            Image<Gray, float> img_heightRatio;
+            Image<Gray, float> img_smooth1;
             Image<Gray, float> img_enhancelog;
-            Image<Gray, float> img_heightX;
-            Image<Gray, float> img_heightY;
+            Image<Gray, float> img_smooth2;
+            Image<Gray, float> img_smooth3;
             img_smoothWater = new Image<Gray, float>(img.Size);
-            img_heightRatio = new Image<Gray, float>(img.Size);
-            img_heightX = new Image<Gray, float>(img.Size);
-            img_heightY = new Image<Gray, float>(img.Size);
+            img_smooth1 = new Image<Gray, float>(img.Size);
+            img_smooth2 = new Image<Gray, float>(img.Size);
+            img_smooth3 = new Image<Gray, float>(img.Size);
 
             Image<Gray, float> img_floatgrayinput = img.Convert<Gray, float>().Add(new Gray(2));
 
@@ -270,11 +270,11 @@ namespace dcmview.Classes
             }
 
             Size ksize1 = new Size((int)ksizewidth1, (int)ksizeheight1);
-            CvInvoke.GaussianBlur(img_floatgrayinput, img_heightRatio, ksize1, 8, 8, Emgu.CV.CvEnum.BorderType.Replicate);
-            CvInvoke.GaussianBlur(img_floatgrayinput, img_heightX, ksize1, 50, 50, Emgu.CV.CvEnum.BorderType.Replicate);
-            CvInvoke.GaussianBlur(img_floatgrayinput, img_heightY, ksize1, 200, 200, Emgu.CV.CvEnum.BorderType.Replicate);
+            CvInvoke.GaussianBlur(img_floatgrayinput, img_smooth1, ksize1, 8, 8, Emgu.CV.CvEnum.BorderType.Replicate);
+            CvInvoke.GaussianBlur(img_floatgrayinput, img_smooth2, ksize1, 50, 50, Emgu.CV.CvEnum.BorderType.Replicate);
+            CvInvoke.GaussianBlur(img_floatgrayinput, img_smooth3, ksize1, 200, 200, Emgu.CV.CvEnum.BorderType.Replicate);
 
-            img_smoothWater = img_heightRatio.Mul(0.3) + img_heightX.Mul(0.1) + img_heightY.Mul(0.6);
+            img_smoothWater = img_smooth1.Mul(0.3) + img_smooth2.Mul(0.1) + img_smooth3.Mul(0.6);
 
             img_enhancelog = img_floatgrayinput.Log() - img_smoothWater.Log();
             img_enhancelog = img_enhancelog.Add(new Gray(5)).Max(0).Sub(new Gray(5));
@@ -360,8 +360,8 @@ namespace dcmview.Classes
             CvInvoke.CLAHE(img_int, 5, sizeCLAHE, img_int);
             Image<Gray, float> img_clip2 = img_int.Convert<Gray, float>();
 
-            Image<Gray, float> img_enhancelog = img_clip2.Laplace(3);
-            img_int = img_clip2.AddWeighted(img_enhancelog, 1, -0.1, 0).Max(0).Min(255).Convert<Gray, byte>();
+            Image<Gray, float> imgEdge = img_clip2.Laplace(3);
+            img_int = img_clip2.AddWeighted(imgEdge, 1, -0.1, 0).Max(0).Min(255).Convert<Gray, byte>();
 
 
             Mat kernel1 = CvInvoke.GetStructuringElement(Emgu.CV.CvEnum.ElementShape.Rectangle, new Size(5, 5), new Point(2, 2));

@@ -431,7 +431,7 @@ namespace dcmview.Classes
             win2.ShowDialog();
         }
 
-        public void thicknessCalculate(BitmapSource thickCut, double[] imgd, int n, int hi,double thickns)
+        public void thicknessCalculate(BitmapSource thickCut, double[] imgd, int n, int hi,double thickness)
         {
             int v = n / 2;
             double up = 0;
@@ -514,9 +514,9 @@ namespace dcmview.Classes
             }
 
             
-            double thicknesssng = thickns / (loc[3] - loc[0]);
-            ut = (loc[1] - loc[0]) * thicknesssng;
-            dtx = (loc[3] - loc[2]) * thicknesssng;
+            double thicknessPerPixel = thickness / (loc[3] - loc[0]);
+            ut = (loc[1] - loc[0]) * thicknessPerPixel;
+            dtx = (loc[3] - loc[2]) * thicknessPerPixel;
             thicknessChart win2 = new thicknessChart();
             win2.Title = "凹槽区域示意图";
             win2.InitChart(vt, 0, n - 1);
@@ -559,8 +559,8 @@ namespace dcmview.Classes
                 }
             }
             sp = Math.Sqrt(sg / (width * height - 1));
-            double dfg = mp / sp;
-            snrn = dfg * 88.6 / ImageView.MainWindow.pixelsize;
+            double snr = mp / sp;
+            snrn = snr * 88.6 / ImageView.MainWindow.pixelsize;
         }
         public void SNRCalculatorpj(int x1, int y1, int x2, int y2, int width, int height, ref double mp, ref double sp, ref double snrn, ref int maxdicom, ref int mindicom)
         {
@@ -598,8 +598,8 @@ namespace dcmview.Classes
                 }
             }
             sp = Math.Sqrt(sg / (width * height - 1));
-            double dfg = mp / sp;
-            snrn = dfg * 88.6 / ImageView.MainWindow.pixelsize;
+            double snr = mp / sp;
+            snrn = snr * 88.6 / ImageView.MainWindow.pixelsize;
         }
         public void FindPorosityDefect(ref DicomImage dcmImage, ref List<System.Drawing.Point> circenter, ref List<double> cirrad)
         {
@@ -610,7 +610,7 @@ namespace dcmview.Classes
             List<int> listid;
             List<Rectangle> listrect;
             VectorOfRect rects = new VectorOfRect();
-            bool shuiping = false;
+            bool rotated = false;
             GrayscalePixelDataU16 pix = new GrayscalePixelDataU16(width, height, dcmImage.PixelData.BitDepth, dcmImage.PixelData.GetFrame(0));
             GCHandle pixguc = GCHandle.Alloc(pix.Data, GCHandleType.Pinned);
             var rImg = new Image<Gray, UInt16>(pix.Width, pix.Height, pix.Width * 2, pixguc.AddrOfPinnedObject());
@@ -621,7 +621,7 @@ namespace dcmview.Classes
                 rImg = rImg.Rotate(90, new Gray(0), false);
                 width = rImg.Width;
                 height = rImg.Height;
-                shuiping = true;
+                rotated = true;
                 findhangfeng(rImg, out contours, out listid, out listrect, width, height);
             }
             if (listrect.Count == 0)
@@ -662,8 +662,8 @@ namespace dcmview.Classes
                         Image<Gray, ushort> mask = new Image<Gray, ushort>(xi, yi, new Gray(39321));
                         Image<Gray, Byte> mask2 = new Image<Gray, byte>(xi, yi);   
                         CvInvoke.Compare(testimg,mask,mask2,CmpType.GreaterThan);//去除很亮的部分
-                        var mask3js = mask2.GetAverage();
-                        if (mask3js.Intensity < 25.5)
+                        var brightShare = mask2.GetAverage();
+                        if (brightShare.Intensity < 25.5)
                         {
                             break;
                         }
@@ -909,7 +909,7 @@ namespace dcmview.Classes
                         {
                             if (R > 3 && R < height1 / 2 + 10)
                             {
-                                if (shuiping) 
+                                if (rotated) 
                                 {
                                     int swap=B;
                                     B = rImg.Cols - 1 - A;
@@ -924,9 +924,9 @@ namespace dcmview.Classes
             }
             pixguc.Free();
         }
-        private void findhangfeng(Image<Gray, UInt16> rImg, out VectorOfVectorOfPoint contuours, out List<int> listid, out List<Rectangle> listrect,int Width, int Height)
+        private void findhangfeng(Image<Gray, UInt16> rImg, out VectorOfVectorOfPoint contours, out List<int> listid, out List<Rectangle> listrect,int Width, int Height)
         {
-            contuours = new VectorOfVectorOfPoint();
+            contours = new VectorOfVectorOfPoint();
             listid = new List<int>();
             listrect = new List<Rectangle>();
             Image<Gray, UInt16> rB = new Image<Gray, UInt16>(Width, Height);
@@ -941,11 +941,11 @@ namespace dcmview.Classes
             CvInvoke.MorphologyEx(rMask1, rMask1, MorphOp.Open, elementf, new System.Drawing.Point(-1, -1), 1, BorderType.Default, new MCvScalar());
 
             VectorOfRect rects1 = new VectorOfRect();
-            CvInvoke.FindContours(rMask1, contuours, rects1, RetrType.Ccomp, ChainApproxMethod.ChainApproxNone);
-            for (int i = contuours.Size > 0 ? 0 : -1; i >= 0; i = rects1[i].X)
+            CvInvoke.FindContours(rMask1, contours, rects1, RetrType.Ccomp, ChainApproxMethod.ChainApproxNone);
+            for (int i = contours.Size > 0 ? 0 : -1; i >= 0; i = rects1[i].X)
             {
             Rectangle recttemp;
-            recttemp = CvInvoke.BoundingRectangle(contuours[i]);
+            recttemp = CvInvoke.BoundingRectangle(contours[i]);
             if (recttemp.Left < 10 && recttemp.Top > 10 && recttemp.Right > rImg.Cols - 10  && recttemp.Bottom < rImg.Rows - 10)
                 {
                     int j = 0;

@@ -14,31 +14,31 @@ namespace dcmview.Classes
         {
             var pixelData = new Dicom.Imaging.Render.GrayscalePixelDataU16(dicomImage.Width, dicomImage.Height, dicomImage.PixelData.BitDepth, dicomImage.PixelData.GetFrame(0));
             ushort[] data = new ushort[pixelData.Data.Length];
-            Image<Gray, ushort> Destrecord = new Image<Gray, ushort>(pixelData.Width, pixelData.Height);
-            ushort* Dest = (ushort*)Destrecord.Mat.DataPointer;
+            Image<Gray, ushort> destImage = new Image<Gray, ushort>(pixelData.Width, pixelData.Height);
+            ushort* dest = (ushort*)destImage.Mat.DataPointer;
             unsafe
             {
                 for (var y = 0; y < data.Length; y++)
                 {
-                    Dest[y] = pixelData.Data[y];
+                    dest[y] = pixelData.Data[y];
                 }
             }
-            return Destrecord;
+            return destImage;
         }
 
         public static async Task SaveDicomFile(ushort[] img, string path, int width, int height)
         {
             await Task.Run(() =>
             {
-                byte[] pixelData = new byte[img.Length * 2];
+                byte[] pixelBytes = new byte[img.Length * 2];
                 //将图像转为字节数组
                 for (int i = 0; i < img.Length; i++)
                 {
-                    pixelData[i * 2] = (byte)(img[i] & 0xff);
-                    pixelData[i * 2 + 1] = (byte)(img[i] >> 8);
+                    pixelBytes[i * 2] = (byte)(img[i] & 0xff);
+                    pixelBytes[i * 2 + 1] = (byte)(img[i] >> 8);
                 }
 
-                var buffer = new Dicom.IO.Buffer.MemoryByteBuffer(pixelData);
+                var buffer = new Dicom.IO.Buffer.MemoryByteBuffer(pixelBytes);
                 //生成关键信息（必须添加，不能丢失）
                 var dataset = new Dicom.DicomDataset();
                 dataset.Add(Dicom.DicomTag.PhotometricInterpretation, Dicom.Imaging.PhotometricInterpretation.Monochrome2.Value);
@@ -47,15 +47,15 @@ namespace dcmview.Classes
 
                 dataset.Add(Dicom.DicomTag.BitsAllocated, (UInt16)16);
                 dataset.Add(Dicom.DicomTag.SOPClassUID, "1.2.840.10008.5.1.4.1.1.1.1");//数字X射线图像（用于显示）
-                string D = DateTime.Now.ToString("yyyyMMdd");
-                string T = DateTime.Now.ToString("HHmmss");
+                string date = DateTime.Now.ToString("yyyyMMdd");
+                string time = DateTime.Now.ToString("HHmmss");
                 dataset.Add(Dicom.DicomTag.SOPInstanceUID, Dicom.DicomUID.Generate().UID);
                 dataset.Add(Dicom.DicomTag.Modality, "DR");
                 dataset.Add(Dicom.DicomTag.WindowCenter, "32768");
                 dataset.Add(Dicom.DicomTag.WindowWidth, "65536");
                 dataset.Add(Dicom.DicomTag.AcquisitionDate, DateTime.Today);
-                dataset.Add(Dicom.DicomTag.AcquisitionDateTime, D+T);
-                dataset.Add(Dicom.DicomTag.AcquisitionTime, T);
+                dataset.Add(Dicom.DicomTag.AcquisitionDateTime, date + time);
+                dataset.Add(Dicom.DicomTag.AcquisitionTime, time);
 
                 var pixeldata = Dicom.Imaging.DicomPixelData.Create(dataset, true);
                 //生成图像具体参数信息
