@@ -88,7 +88,6 @@ namespace dcmview.AssistWindows
             m.KHH = txtKHH.Text;
             m.XM = txtXM.Text;
             m.SFZ = txtSFZ.Text;
-            m.ID = id;
             m.BH = txtBH.Text;
             m.CZ = txtCZ.Text;
             m.BZ = txtBZ.Text;

@@ -75,7 +75,7 @@ namespace dcmview.AssistWindows
         }
         private void confirm_Click(object sender, RoutedEventArgs e)
         {
-            if (string.IsNullOrEmpty(dansilevel.Text.ToString()))
+            if (string.IsNullOrEmpty(dansilevel.Text))
             {
                 System.Windows.MessageBox.Show("请补充单丝信息");
                 return;

@@ -25,7 +25,7 @@ namespace dcmview.Classes
 
         private void BrightAdjust(ref Image<Gray, byte> img)
         {
-            img = img.Add(new Gray((int)(brightRatio / 255)));
+            img = img.Add(new Gray(brightRatio / 255));
         }
 
         private void ContrastAdjust(ref Image<Gray, byte> img)
@@ -109,11 +109,7 @@ namespace dcmview.Classes
 
         {
 
-            Image<Gray, byte> img_1 = new Image<Gray, byte>(img.Size);
-
-            Image<Gray, byte> img_2 = new Image<Gray, byte>(img.Size);
-
-            Image<Gray, float> img_floatgray1 = new Image<Gray, float>(img.Size);
+            Image<Gray, float> img_floatgray1;
 
             Image<Gray, float> img_floatgray2;
             Image<Gray, float> img_floatgray3;
@@ -128,9 +124,9 @@ namespace dcmview.Classes
             Image<Gray, float> img_temp2_f = img.Convert<Gray, float>() + new Gray(1);
             //基于OpenCV：如果SigmaX为非正数，则其值根据ksize.width和ksize.height进行计算；使用sigma = Size.width*0.3*(n-1)+0.8，其中n表示kernel *点的数量；
             //基于MATLAB：Standard deviation, specified as the comma-separated pair consisting of 'Sigma' and a positive numeric value. This value can be a vector of two positive numeric values. The first element is the standard deviation along the rows (vertical), and the second element is the standard deviation along the columns (horizontal), of the filter. If you specify a scalar value, then the standard deviation is the same for both dimensions. Default is 0.5.
-            double ksizewidth1 = (int)img_floatgray1.Width / 3;
+            double ksizewidth1 = img.Width / 3;
 
-            double ksizeheight1 = (int)img_floatgray1.Height / 3;
+            double ksizeheight1 = img.Height / 3;
 
             if ((int)ksizewidth1 % 2 == 0)
 
@@ -223,15 +219,9 @@ namespace dcmview.Classes
         public Image<Gray, byte> ImageEnhance2(ref Image<Gray, ushort> img)
         {
 
-            Image<Gray, byte> img_int = new Image<Gray, byte>(img.Size);
             Image<Gray, byte> img_smoothWater = new Image<Gray, byte>(img.Size);
-            Image<Gray, float> img_floatgray1 = new Image<Gray, float>(img.Width, img.Height, new Gray(UInt16.MaxValue));
-            Image<Gray, float> img_heightRatio = new Image<Gray, float>(img.Size);
-            Image<Gray, float> img_heightX = new Image<Gray, float>(img.Size);
-            Image<Gray, float> img_heightY = new Image<Gray, float>(img.Size);
-            Image<Gray, float> img_floatgrayOut = new Image<Gray, float>(img.Size);
 
-            img_int = img.Convert<Gray, float>().Add(new Gray(1)).Convert<Gray, byte>();
+            Image<Gray, byte> img_int = img.Convert<Gray, float>().Add(new Gray(1)).Convert<Gray, byte>();
             Size sizeSmooth = new Size(271, 271);
             CvInvoke.GaussianBlur(img_int, img_smoothWater, sizeSmooth, 6, 6, BorderType.Reflect101);
             int coefOri = 5; //增益因子
@@ -245,21 +235,20 @@ namespace dcmview.Classes
 
         public Image<Gray, byte> ImageEnhance3(ref Image<Gray, ushort> img)
         {
-            Image<Gray, byte> img_int = new Image<Gray, byte>(img.Size);
+            Image<Gray, byte> img_int;
             Image<Gray, float> img_smoothWater;
             Image<Gray, float> img_smooth1;
             Image<Gray, float> img_enhancelog;
             Image<Gray, float> img_smooth2;
             Image<Gray, float> img_smooth3;
-            img_smoothWater = new Image<Gray, float>(img.Size);
             img_smooth1 = new Image<Gray, float>(img.Size);
             img_smooth2 = new Image<Gray, float>(img.Size);
             img_smooth3 = new Image<Gray, float>(img.Size);
 
             Image<Gray, float> img_floatgrayinput = img.Convert<Gray, float>().Add(new Gray(2));
 
-            double ksizewidth1 = (int)img_smoothWater.Width / 50;
-            double ksizeheight1 = (int)img_smoothWater.Height / 50;
+            double ksizewidth1 = img.Width / 50;
+            double ksizeheight1 = img.Height / 50;
             if ((int)ksizewidth1 % 2 == 0)
             {
                 ksizewidth1 += 1;
@@ -280,12 +269,6 @@ namespace dcmview.Classes
             img_enhancelog = img_enhancelog.Add(new Gray(5)).Max(0).Sub(new Gray(5));
 
             img_enhancelog = img_enhancelog.Sub(new Gray(5)).Min(0).Add(new Gray(5));
-
-            double point3 = 0;
-            double point4 = 0;
-            Point point5 = new Point();
-            Point point6 = new Point();
-            CvInvoke.MinMaxLoc(img_enhancelog, ref point3, ref point4, ref point5, ref point6);
 
             MCvScalar stddev = new MCvScalar(0d, 0d, 0d, 0d);
 
@@ -316,26 +299,18 @@ namespace dcmview.Classes
 
         public Image<Gray, byte> ImageEnhance4(ref Image<Gray, ushort> img)
         {
-            Image<Gray, byte> img_int = new Image<Gray, byte>(img.Size);
-            Image<Gray, byte> img2 = new Image<Gray, byte>(img.Size);
-            Image<Gray, byte> img_smooth = new Image<Gray, byte>(img.Size);
             Image<Gray, byte> img_fin = new Image<Gray, byte>(img.Size);
 
-            img2 = img.Convert<Gray, byte>().Mul(1.1);
-            img_smooth = img2.SmoothMedian(21);
+            Image<Gray, byte> img2 = img.Convert<Gray, byte>().Mul(1.1);
+            Image<Gray, byte> img_smooth = img2.SmoothMedian(21);
             Image<Gray, byte> img_temp = img2 - img_smooth + img2;
             Size sizeCLAHE = new Size(8, 8);
             CvInvoke.CLAHE(img_temp, 10, sizeCLAHE, img_fin);
-            return img_fin.Convert<Gray, byte>();
+            return img_fin;
         }
         public Image<Gray, byte> ImageEnhance5(ref Image<Gray, ushort> img)
         {
-            Image<Gray, byte> img_int = new Image<Gray, byte>(img.Size);
-            Image<Gray, float> img_floatgray3;
-            Image<Gray, float> img_floatgray1 = new Image<Gray, float>(img.Size);
-            Image<Gray, float> img_floatgray2 = new Image<Gray, float>(img.Size);
-            Image<Gray, float> img_cliptemp3 = new Image<Gray, float>(img.Size);
-            Image<Gray, float> img_cliptemp1 = new Image<Gray, float>(img.Size);
+            Image<Gray, byte> img_int;
             Image<Gray, float> img_temp2_f = img.Convert<Gray, float>();
 
             double min1 = 0;
@@ -373,26 +348,15 @@ namespace dcmview.Classes
         public Image<Gray, byte> ImageEnhance6(ref Image<Gray, ushort> img)
         {
             Image<Gray, float> img_enhancelog1 = new Image<Gray, float>(img.Size);
-            Image<Gray, float> img_E = new Image<Gray, float>(img.Size);
-            Image<Gray, byte> imgint = new Image<Gray, byte>(img.Size);
-            Image<Gray, byte> imgEdge = new Image<Gray, byte>(img.Size);
-            Image<Gray, float> img_vecnorm = new Image<Gray, float>(img.Size);
             Image<Gray, float> img_hue1 = new Image<Gray, float>(img.Size);
-            Image<Gray, float> img_hue1_fin = new Image<Gray, float>(img.Size);
             Image<Gray, float> img_temp_f1 = new Image<Gray, float>(img.Size);
             Image<Gray, float> img_temp_f = img.Convert<Gray, float>();
-            img_vecnorm = img_temp_f.Add(new Gray(1));
+            Image<Gray, float> img_vecnorm = img_temp_f.Add(new Gray(1));
             double min1 = 0;
             double max1 = 0;
             Point point1 = new Point();
             Point point2 = new Point();
             CvInvoke.MinMaxLoc(img_temp_f, ref min1, ref max1, ref point1, ref point2);
-
-            MCvScalar stddev1 = new MCvScalar(0d, 0d, 0d, 0d);
-
-            MCvScalar mean1 = new MCvScalar(0d, 0d, 0d, 0d);
-            //CalcMeanStdDev will calculate mean and standard deviation - as shown here - individually for the three channels. If you want to combine the channels you can do it manually.
-            CvInvoke.MeanStdDev(img_temp_f, ref mean1, ref stddev1);
 
             Image<Gray, float> img_contrast_f = new Image<Gray, float>(img.Width, img.Height, new Gray(max1));
             CvInvoke.Divide(img_temp_f.Add(new Gray(1)), img_contrast_f.Add(new Gray(1)), img_vecnorm, 65535.0);
@@ -482,7 +446,6 @@ namespace dcmview.Classes
         public Image<Bgr, byte> ProcessImgGrayUshort8(Image<Bgr, byte> imgInput, bool isInverse, bool isFudiao)
         {
             Image<Gray, byte> procImg = imgInput.Convert<Gray, byte>();
-            Image<Bgr, byte> resultImg = new Image<Bgr, byte>(procImg.Width, procImg.Height);
 
             if (contrastRatio != 0)
             {
@@ -501,7 +464,7 @@ namespace dcmview.Classes
                 Inverse(ref procImg);
             }
 
-            resultImg = procImg.Convert<Bgr, byte>();
+            Image<Bgr, byte> resultImg = procImg.Convert<Bgr, byte>();
 
             return resultImg;
         }

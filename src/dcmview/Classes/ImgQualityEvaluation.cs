@@ -657,8 +657,7 @@ namespace dcmview.Classes
                         xi = rMask.Cols - 20;
                         yi = rectii.Top - recti.Bottom;
                         Rectangle recttest = new Rectangle(10, recti.Bottom, xi, yi);
-                        Image<Gray, UInt16> testimg = new Image<Gray, UInt16>(xi, yi);
-                        testimg=rImg.Copy(recttest);
+                        Image<Gray, UInt16> testimg = rImg.Copy(recttest);
                         Image<Gray, ushort> mask = new Image<Gray, ushort>(xi, yi, new Gray(39321));
                         Image<Gray, Byte> mask2 = new Image<Gray, byte>(xi, yi);   
                         CvInvoke.Compare(testimg,mask,mask2,CmpType.GreaterThan);//去除很亮的部分
@@ -680,7 +679,7 @@ namespace dcmview.Classes
                 mask1.SetValue(new Gray(255));
                 mask1.ROI = Rectangle.Empty;
                 Rectangle rect;
-                CvInvoke.FloodFill(rMask, mask1, new System.Drawing.Point((int)rMask.Cols/2, (listrect[i].Bottom+ listrect[i + 1].Top)/2), new MCvScalar(255), out rect, new MCvScalar(0), new MCvScalar(15), Connectivity.FourConnected, FloodFillType.Default);
+                CvInvoke.FloodFill(rMask, mask1, new System.Drawing.Point(rMask.Cols/2, (listrect[i].Bottom+ listrect[i + 1].Top)/2), new MCvScalar(255), out rect, new MCvScalar(0), new MCvScalar(15), Connectivity.FourConnected, FloodFillType.Default);
                 Mat element;
                 element = CvInvoke.GetStructuringElement(ElementShape.Rectangle, new System.Drawing.Size(20, 10), new System.Drawing.Point(-1, -1));
                 CvInvoke.MorphologyEx(rImg, rB, MorphOp.Dilate, element, new System.Drawing.Point(-1, -1), 1, BorderType.Default, new MCvScalar());
@@ -809,8 +808,7 @@ namespace dcmview.Classes
                         {
                             continue;
                         }
-                        Image<Gray, UInt16> rimg2 = new Image<Gray, UInt16>(facerect1.Width, facerect1.Height);
-                        rimg2 = rImg.Copy(facerect1);
+                        Image<Gray, UInt16> rimg2 = rImg.Copy(facerect1);
                         CvInvoke.MinMaxLoc(rimg2, ref min, ref max, ref c, ref d);
                         k1 = 255 / (max - min);
                         b = -k1 * min;
@@ -878,19 +876,17 @@ namespace dcmview.Classes
                         {
                             double x = temps[i].X;
                             double X2 = x * x;
-                            double Y2 = 0;
-                            var y = temps[i].Y;
-                                double Y = y;
-                                Y2 = Y * Y;
+                            double y = temps[i].Y;
+                            double Y2 = y * y;
                             sum_x += x;
                             sum_y += y;
                             sum_x2 += X2;
                             sum_y2 += Y2;
                             sum_x3 += X2 * x;
-                            sum_y3 += Y2 * Y;
-                            sum_xy += x * Y;
+                            sum_y3 += Y2 * y;
+                            sum_xy += x * y;
                             sum_x1y2 += x * Y2;
-                            sum_x2y1 += X2 * Y;
+                            sum_x2y1 += X2 * y;
                         }
                         double C, D, E, G, H, a, b1, c1;
                         C = n * sum_x2 - sum_x * sum_x;

@@ -13,15 +13,11 @@ namespace dcmview.Classes
         public static unsafe Image<Gray,ushort> DicomImage2UShortEmguImage(Dicom.Imaging.DicomImage dicomImage)
         {
             var pixelData = new Dicom.Imaging.Render.GrayscalePixelDataU16(dicomImage.Width, dicomImage.Height, dicomImage.PixelData.BitDepth, dicomImage.PixelData.GetFrame(0));
-            ushort[] data = new ushort[pixelData.Data.Length];
             Image<Gray, ushort> destImage = new Image<Gray, ushort>(pixelData.Width, pixelData.Height);
             ushort* dest = (ushort*)destImage.Mat.DataPointer;
-            unsafe
+            for (var i = 0; i < pixelData.Data.Length; i++)
             {
-                for (var y = 0; y < data.Length; y++)
-                {
-                    dest[y] = pixelData.Data[y];
-                }
+                dest[i] = pixelData.Data[i];
             }
             return destImage;
         }
