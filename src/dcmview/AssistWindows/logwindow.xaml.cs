@@ -9,15 +9,15 @@ namespace dcmview.AssistWindows
     /// </summary>
     public partial class logwindow : Window
     {
-        public enum Model { A, B, C};
+        public enum Paper { A, B, C};
         private string _XM;
         private string _KHH;
         private string _SFZ;
-        private Model _PAPER;
+        private Paper _PAPER;
         public string XM { get => _XM; set => _XM = value; }
         public string KHH { get => _KHH; set => _KHH = value; }
         public string SFZ { get => _SFZ; set => _SFZ = value; }
-        public Model PAPER { get => _PAPER; set => _PAPER = value; }
+        public Paper PAPER { get => _PAPER; set => _PAPER = value; }
 
         public logwindow()
         {
@@ -29,7 +29,7 @@ namespace dcmview.AssistWindows
             this.XM = this.txtXM.Text;
             this.KHH = this.txtKHH.Text;
             this.SFZ = this.txtSFZ.Text;
-            this.PAPER = (Model)cbpaper.SelectedIndex;
+            this.PAPER = (Paper)cbpaper.SelectedIndex;
             if (this.XM != "" && this.KHH!= "" && this.SFZ != "" && this.cbpaper.SelectedIndex != -1)
                 this.Close();
             else

@@ -281,8 +281,8 @@ namespace dcmview.Classes
             double graymin = mean1 - threshold * stddev1;
             double graymax = mean1 + threshold * stddev1;
             img_enhancelog = img_enhancelog.Sub(new Gray(graymin));
-            Image<Gray, float> img_temp2_f11 = new Image<Gray, float>(img.Width, img.Height, new Gray(graymax - graymin));
-            CvInvoke.Divide(img_enhancelog, img_temp2_f11, img_enhancelog, 255.0);
+            Image<Gray, float> img_diff_f = new Image<Gray, float>(img.Width, img.Height, new Gray(graymax - graymin));
+            CvInvoke.Divide(img_enhancelog, img_diff_f, img_enhancelog, 255.0);
 
 
             Image<Gray, float> imgEdge = img_enhancelog.Laplace(3);
