@@ -15,11 +15,11 @@ namespace ImageView.Tests
         // The calls that Utils.SaveDicomFile makes (it names a WPF MessageBox, so it cannot run under Mono).
         private static string Save(ushort[] img, int width, int height)
         {
-            byte[] pixelData = new byte[img.Length * 2];
+            byte[] pixelBytes = new byte[img.Length * 2];
             for (int i = 0; i < img.Length; i++)
             {
-                pixelData[i * 2] = (byte)(img[i] & 0xff);
-                pixelData[i * 2 + 1] = (byte)(img[i] >> 8);
+                pixelBytes[i * 2] = (byte)(img[i] & 0xff);
+                pixelBytes[i * 2 + 1] = (byte)(img[i] >> 8);
             }
             var dataset = new DicomDataset();
             dataset.Add(DicomTag.PhotometricInterpretation, PhotometricInterpretation.Monochrome2.Value);
@@ -40,7 +40,7 @@ namespace ImageView.Tests
             pixeldata.HighBit = 15;
             pixeldata.PixelRepresentation = PixelRepresentation.Unsigned;
             pixeldata.PlanarConfiguration = PlanarConfiguration.Interleaved;
-            pixeldata.AddFrame(new Dicom.IO.Buffer.MemoryByteBuffer(pixelData));
+            pixeldata.AddFrame(new Dicom.IO.Buffer.MemoryByteBuffer(pixelBytes));
             string path = Path.GetTempFileName();
             new DicomFile(dataset).Save(path);
             return path;
