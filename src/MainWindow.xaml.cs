@@ -75,7 +75,8 @@ namespace ImageView
                     dcmObj = null;
                     dicomImage = null;
                     iPixelData = null;
-                    img16 = new Image<Gray, ushort>((System.Drawing.Bitmap)ImgProcess.BytesToImage(File.ReadAllBytes(dlg.FileName)));
+                    using (System.Drawing.Bitmap decoded = (System.Drawing.Bitmap)ImgProcess.BytesToImage(File.ReadAllBytes(dlg.FileName)))
+                        img16 = new Image<Gray, ushort>(decoded);
                 }
                 else
                 {
@@ -424,7 +425,8 @@ namespace ImageView
                 return;
             HistShowWin win = new HistShowWin();
             win.Show();
-            win.drawhist((System.Drawing.Bitmap)dcmObj.Image());
+            using (System.Drawing.Bitmap rendered = (System.Drawing.Bitmap)dcmObj.Image())
+                win.drawhist(rendered);
         }
 
         private void btnAnswerCard_Click(object sender, RoutedEventArgs e)

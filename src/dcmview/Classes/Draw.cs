@@ -11,8 +11,9 @@ namespace dcmview.Classes
         /// </summary>
         public void DrawLine(ref Emgu.CV.Image<Emgu.CV.Structure.Bgr, Byte> Img, System.Drawing.Color color, int x1, int y1, int x2, int y2, int width = 3)
         {
-            Graphics g = Graphics.FromImage(Img.Bitmap);
-            g.DrawLine(new Pen(color, width), x1, y1, x2, y2);//第一个开始点是x1,y1，第二个开始点是x2,y2
+            using (Graphics g = Graphics.FromImage(Img.Bitmap))
+            using (Pen pen = new Pen(color, width))
+                g.DrawLine(pen, x1, y1, x2, y2);//第一个开始点是x1,y1，第二个开始点是x2,y2
 
         }
 
@@ -21,8 +22,9 @@ namespace dcmview.Classes
         /// </summary>
         public void DrawRectangle(ref Emgu.CV.Image<Emgu.CV.Structure.Bgr, Byte> Img, System.Drawing.Color color, int x1, int y1, int recWidth, int recHeight, int width = 3)
         {
-            Graphics g = Graphics.FromImage(Img.Bitmap);
-            g.DrawRectangle(new Pen(color, width), x1, y1, recWidth, recHeight);//左上角是x1,y1
+            using (Graphics g = Graphics.FromImage(Img.Bitmap))
+            using (Pen pen = new Pen(color, width))
+                g.DrawRectangle(pen, x1, y1, recWidth, recHeight);//左上角是x1,y1
         }
 
         /// <summary>
@@ -30,8 +32,9 @@ namespace dcmview.Classes
         /// </summary>
         public void DrawText(ref Emgu.CV.Image<Emgu.CV.Structure.Bgr, Byte> Img, System.Drawing.Color color, Font font, string texts, int x1, int y1, int width = 3)
         {
-            Graphics g = Graphics.FromImage(Img.Bitmap);
-            g.DrawString(texts, font, new SolidBrush(color), x1, y1);
+            using (Graphics g = Graphics.FromImage(Img.Bitmap))
+            using (SolidBrush brush = new SolidBrush(color))
+                g.DrawString(texts, font, brush, x1, y1);
         }
 
         /// <summary>
@@ -40,8 +43,9 @@ namespace dcmview.Classes
         /// <param name="radius">半径</param>
         public void DrawCircle(ref Emgu.CV.Image<Emgu.CV.Structure.Bgr, Byte> Img, System.Drawing.Color color, int x1, int y1, int radius, int width = 3)
         {
-            Graphics g = Graphics.FromImage(Img.Bitmap);
-            g.DrawEllipse(new Pen(color, width), x1 - radius, y1 - radius, 2 * radius, 2 * radius);
+            using (Graphics g = Graphics.FromImage(Img.Bitmap))
+            using (Pen pen = new Pen(color, width))
+                g.DrawEllipse(pen, x1 - radius, y1 - radius, 2 * radius, 2 * radius);
         }
 
         /// <summary>
@@ -55,7 +59,8 @@ namespace dcmview.Classes
         /// <param name="y1">目标绘制位置</param>
         public void DrawImage(ref Emgu.CV.Image<Emgu.CV.Structure.Bgr, Byte> destImg, ref Emgu.CV.Image<Emgu.CV.Structure.Gray, Byte> sourceImg, Rectangle rec, GraphicsUnit unit, int x1, int y1)
         {
-            Graphics.FromImage(destImg.Bitmap).DrawImage(sourceImg.Bitmap, x1, y1, rec, unit);
+            using (Graphics g = Graphics.FromImage(destImg.Bitmap))
+                g.DrawImage(sourceImg.Bitmap, x1, y1, rec, unit);
         }
 
         /// <summary>
@@ -63,14 +68,16 @@ namespace dcmview.Classes
         /// </summary>
         public void DrawImage(ref Emgu.CV.Image<Emgu.CV.Structure.Bgr, Byte> destImg, ref Emgu.CV.Image<Emgu.CV.Structure.Gray, UInt16> sourceImg, Rectangle rec, GraphicsUnit unit, int x1, int y1)
         {
-            Graphics.FromImage(destImg.Bitmap).DrawImage(sourceImg.Bitmap, x1, y1, rec, unit);
+            using (Graphics g = Graphics.FromImage(destImg.Bitmap))
+                g.DrawImage(sourceImg.Bitmap, x1, y1, rec, unit);
         }
         /// <summary>
         /// 在img上画图片
         /// </summary>
         public void DrawImage(ref Bitmap destbitmap, ref Bitmap sourcebitmap, Rectangle rec, GraphicsUnit unit, int x1, int y1)
         {
-            Graphics.FromImage(destbitmap).DrawImage(sourcebitmap, x1, y1, rec, unit);
+            using (Graphics g = Graphics.FromImage(destbitmap))
+                g.DrawImage(sourcebitmap, x1, y1, rec, unit);
         }
     }
 }

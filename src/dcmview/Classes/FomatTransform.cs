@@ -92,7 +92,8 @@ namespace dcmview.Classes
 
             resultBitmap.Palette = palette;
 
-            return BitmapToBitmapSource(resultBitmap);
+            using (resultBitmap)
+                return BitmapToBitmapSource(resultBitmap);
         }
 
     }
