@@ -37,10 +37,12 @@ namespace dcmview.AssistWindows
             for (int i = 0; i < 256; i++)
                 hist[i] = hist[i] * (hhigh-6) / max;
 
-            graph.FillRectangle(new SolidBrush(System.Drawing.Color.White), 0, 0, hwidth-1, hhigh-1);
+            graph.FillRectangle(System.Drawing.Brushes.White, 0, 0, hwidth-1, hhigh-1);
             mypen.Color = System.Drawing.Color.Red;
             for (int j = 0; j < 256; j++)
                 graph.DrawLine(mypen, j, hhigh-1, j, hhigh-1 - hist[j]);
+            mypen.Dispose();
+            graph.Dispose();
         }
         public int[] gethist(Bitmap bm, int iw, int ih)
         {

@@ -39,6 +39,7 @@ namespace dcmview.AssistWindows
                 }
             }
 
+            chartAttMed.Titles.Clear();
             chartAttMed.Titles.Add(str);
             chartAttMed.Series.Clear();
 
@@ -62,7 +63,7 @@ namespace dcmview.AssistWindows
             chartAttMed.ChartAreas[0].AxisX.MajorGrid.LineColor = System.Drawing.Color.Silver;
             chartAttMed.ChartAreas[0].AxisY.MajorGrid.LineColor = System.Drawing.Color.Silver;
             series1.Color = System.Drawing.Color.Red;
-            for (int x = 0; x < p.Length - 1; x++)
+            for (int x = 0; x < p.Length; x++)
             {
                 series1.Points.AddXY(x + left, p[x]);           //将处理过的数据传入chart容器进行绘制
             }

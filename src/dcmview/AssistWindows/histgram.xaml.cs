@@ -32,6 +32,7 @@ namespace dcmview.AssistWindows
             chartAttMed.ChartAreas.Clear();
             ChartArea ca = new ChartArea("C1");
             chartAttMed.ChartAreas.Add(ca);
+            chartAttMed.Titles.Clear();
             chartAttMed.Titles.Add("图像直方图");
             chartAttMed.Series.Clear();
 
