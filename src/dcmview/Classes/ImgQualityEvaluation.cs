@@ -531,7 +531,7 @@ namespace dcmview.Classes
             {
                 for (int j = y1; j < y2; j++)
                 {
-                    if (j > 0 && i > 0)
+                    if (j >= 0 && i >= 0)
                     {
                         var pixel = ImageView.MainWindow.iPixelData.GetPixel(i,j);
                         if (pixel > maxdicom)
@@ -551,7 +551,7 @@ namespace dcmview.Classes
             {
                 for (int j = y1; j < y2; j++)
                 {
-                    if (j > 0 && i > 0)
+                    if (j >= 0 && i >= 0)
                     {
                         var pixel = ImageView.MainWindow.iPixelData.GetPixel(i,j);
                         sg = sg + Math.Pow((pixel - mp), 2);
@@ -570,7 +570,7 @@ namespace dcmview.Classes
             {
                 for (int j = y1; j < y2; j++)
                 {
-                    if (j > 0 && i > 0)
+                    if (j >= 0 && i >= 0)
                     {
                         var pixel = System.Convert.ToDouble(ImageView.MainWindow.imgPinJieResult16XY.Data.GetValue(j, i, 0));
                         if (pixel > maxdicom)
@@ -590,7 +590,7 @@ namespace dcmview.Classes
             {
                 for (int j = y1; j < y2; j++)
                 {
-                    if (j > 0 && i > 0)
+                    if (j >= 0 && i >= 0)
                     {
                         var pixel = System.Convert.ToDouble(ImageView.MainWindow.imgPinJieResult16XY.Data.GetValue(j, i, 0));
                         sg = sg + Math.Pow((pixel - mp), 2);
@@ -768,11 +768,11 @@ namespace dcmview.Classes
                             {
                                 int pos1x = contours[i2][i].X + direct * j;
                                 int pos1y = contours[i2][i].Y + (int)(slope * direct * j+0.5);
-                                if (pos1x >= 0 && pos1x < rImg.Width)
+                                int pos2x = contours[i2][i].X - direct * j;
+                                int pos2y = contours[i2][i].Y - (int)(slope * direct * j + 0.5);
+                                if (pos1x >= 0 && pos1x < rImg.Width && pos1y >= 0 && pos1y < rImg.Height && pos2x >= 0 && pos2x < rImg.Width && pos2y >= 0 && pos2y < rImg.Height)
                                 {
                                     s1 += rImg[pos1y, pos1x].Intensity;
-                                    int pos2x = contours[i2][i].X - direct * j;
-                                    int pos2y = contours[i2][i].Y - (int)(slope * direct * j + 0.5);
                                     s2 += rImg[pos2y, pos2x].Intensity;
                                 }
 
@@ -787,11 +787,11 @@ namespace dcmview.Classes
                                 {
                                     int pos1x = contours[i2][i].Y + direct * j;
                                     int pos1y = contours[i2][i].X + (int)(slope * direct * j + 0.5);
-                                    if (pos1y >= 0 && pos1y < rImg.Width)
+                                    int pos2x = contours[i2][i].Y - direct * j;
+                                    int pos2y = contours[i2][i].X - (int)(slope * direct * j + 0.5);
+                                    if (pos1y >= 0 && pos1y < rImg.Width && pos1x >= 0 && pos1x < rImg.Height && pos2y >= 0 && pos2y < rImg.Width && pos2x >= 0 && pos2x < rImg.Height)
                                     {
                                         s1 += rImg[pos1x, pos1y].Intensity;
-                                        int pos2x = contours[i2][i].Y - direct * j;
-                                        int pos2y = contours[i2][i].X - (int)(slope * direct * j + 0.5);
                                         s2 += rImg[pos2x, pos2y].Intensity;
                                     }
                                 }
@@ -845,7 +845,7 @@ namespace dcmview.Classes
                             {
                                 float slope = (float)(x1 - rectmx) / (y1 - rectmy);
                                 int direct = Math.Sign((float)(y1 - rectmy));
-                                for (int j = 1; j < 4; j++)
+                                for (int j = -2; j < 6; j++)
                                 {
                                     int pos1x = contours[i2][i].Y - facerect1.Y + direct * j;
                                     int pos1y = contours[i2][i].X - facerect1.X + (int)(slope * direct * j + 0.5);
